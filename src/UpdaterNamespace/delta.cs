@@ -1,0 +1,6 @@
+namespace UpdaterNamespace
+{
+    class delta
+    {
+    }
+}
