@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Diagnostics.Eventing;
 using System.IO;
@@ -19,10 +20,11 @@ namespace UpdaterNamespace
         public static void Main(string[] args)
         {
             string webUpdateJson = null;
+            string server = ConfigurationManager.AppSettings["UpdateServer"];
 
             try
             {
-                webUpdateJson = UpdaterNetworkLib.downloadHTTP("https://updates.example/updater/update.json").data;
+                webUpdateJson = UpdaterNetworkLib.downloadHTTP(server + "update.json").data;
             }
             catch
             {
@@ -63,11 +65,11 @@ namespace UpdaterNamespace
                     string url = null;
                     if (File.Exists(Directory.GetCurrentDirectory() + @"\" + current_update.executable))
                     {
-                        url = "https://updates.example/updater/data/Launcher.zip";
+                        url = server + "data/Launcher.zip";
                     }
                     else
                     {
-                        url = "https://updates.example/updater/data/updated_applications/" + web_update.executable + ".zip";
+                        url = server + "data/updated_applications/" + web_update.executable + ".zip";
                     }
                     _IG.downloadUpdate(url);
                     Application.Run(_IG);
@@ -81,7 +83,7 @@ namespace UpdaterNamespace
                 {
                     InformationGUI _IG = new InformationGUI(web_update, null);
                     _IG.updating = true;
-                    string url = "https://updates.example/updater/data/Launcher.zip";
+                    string url = server + "data/Launcher.zip";
                     _IG.downloadUpdate(url);
                     Application.Run(_IG);
                     return;
