@@ -8,7 +8,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -23,9 +22,13 @@ using Xunit;
 public class UpdaterTests : IDisposable
 {
     private static readonly string launcherExe = BuildLauncher();
+    /// <summary>
+    /// Windows Forms under Mono wants one UI thread for the process, as the program has, so every
+    /// window of the tests runs on this one.
+    /// </summary>
+    private static readonly BlockingCollection<Action> uiWork = StartUiThread();
     private readonly string previousDirectory = Directory.GetCurrentDirectory();
     private readonly string folder = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
-    private readonly string installFolder;
     private readonly HttpListener listener = new HttpListener();
     private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
     private readonly List<string> requests = new List<string>();
@@ -34,7 +37,7 @@ public class UpdaterTests : IDisposable
 
     public UpdaterTests()
     {
-        installFolder = Path.Combine(folder, "install");
+        string installFolder = Path.Combine(folder, "install");
         Directory.CreateDirectory(installFolder);
         Directory.SetCurrentDirectory(installFolder);
         listener.Prefixes.Add(server);
@@ -47,15 +50,6 @@ public class UpdaterTests : IDisposable
         listener.Close();
         Directory.SetCurrentDirectory(previousDirectory);
         Directory.Delete(folder, true);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private void Serve()
@@ -83,7 +77,7 @@ public class UpdaterTests : IDisposable
     /// </summary>
     private static string BuildLauncher()
     {
-        string output = Path.Combine(Path.GetTempPath(), "updater-test-launcher-" + Guid.NewGuid().ToString("N") + ".exe");
+        string output = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.exe");
         var parameters = new CompilerParameters { GenerateExecutable = true, OutputAssembly = output };
         string source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.cs");
         var result = new CSharpCodeProvider().CompileAssemblyFromFile(parameters, source);
@@ -125,12 +119,6 @@ public class UpdaterTests : IDisposable
     {
         lock (requests) return requests.ToArray();
     }
-
-    /// <summary>
-    /// Windows Forms under Mono wants one UI thread for the process, as the program has, so every
-    /// window of the tests runs on this one.
-    /// </summary>
-    private static readonly BlockingCollection<Action> uiWork = StartUiThread();
 
     private static BlockingCollection<Action> StartUiThread()
     {
@@ -332,7 +320,8 @@ public class UpdaterTests : IDisposable
         Assert.True(ok.complete);
         Assert.Equal(UpdateJson(3, "Game.exe"), ok.data);
 
-        networkUpdater failed = UpdaterNetworkLib.downloadHTTP("http://127.0.0.1:" + FreePort() + "/updater/update.json");
+        listener.Close();
+        networkUpdater failed = UpdaterNetworkLib.downloadHTTP(server + "update.json");
         Assert.False(failed.complete);
         Assert.Equal("", failed.data);
         Assert.Equal("FAILED", failed.responseStatus);
