@@ -118,8 +118,6 @@ public partial class DynamicInvoker
     {
         private double vr;
 
-        public override object GetRaw() => vr;
-
         public BinaryOps(double value)
         {
             vr = value;
@@ -129,8 +127,6 @@ public partial class DynamicInvoker
     private sealed partial class Int16Value
     {
         private short rawShort;
-
-        public override object GetRaw() => rawShort;
     }
 
     private sealed partial class PointerValue
