@@ -40,8 +40,8 @@ public partial class DynamicInvoker
                 // without a flag. NaN fails both tests and is flagged.
                 if (!(number > -1d && number < 1.8446744073709552e+19))
                     flags |= 1;
-                if ((double)result >= 9.223372036854776e+18)
-                    result = (ulong)((long)(ulong)((long)result - 9.223372036854776e+18) + long.MinValue);
+                if (number >= 9.223372036854776e+18)
+                    result = (ulong)((long)(ulong)(number - 9.223372036854776e+18) + long.MinValue);
             }
             else if (!(number > -9.223372036854778e+18 && number < 9.223372036854776e+18))
             {

@@ -21,7 +21,7 @@ public partial class DynamicInvoker
 
         public override byte AsByte() => Marshal.ReadByte(this.memoryAddress);
 
-        public override Type GetValueType() => typeof(Pointer);
+        public override Type GetValueType() => this.valueType;
 
         /// <summary>
         /// Reads a pointer-sized value: 4 bytes in a 32-bit process, 8 otherwise, then widens to
@@ -132,13 +132,13 @@ public partial class DynamicInvoker
         }
 
         /// <summary>
-        /// Value types are marshalled as a whole structure and returned boxed; only non-value types
-        /// fall through to the per-width primitive reads below, and anything else throws
-        /// ArgumentException.
+        /// Value types other than char are marshalled as a whole structure and returned boxed, as
+        /// marshalling would read a char as one ANSI byte; char and non-value types fall through to
+        /// the per-width primitive reads below, and anything else throws ArgumentException.
         /// </summary>
         public override object GetRaw()
         {
-            if (this.valueType.IsValueType)
+            if (this.valueType.IsValueType && this.valueType != typeof(char))
                 return Marshal.PtrToStructure(this.memoryAddress, this.valueType);
 
             var tc = Type.GetTypeCode(this.valueType);
@@ -173,8 +173,9 @@ public partial class DynamicInvoker
         }
 
         /// <summary>
-        /// Null is rejected before the type check. Value types are written whole with
-        /// StructureToPtr, passing false so no existing contents at the address are freed first.
+        /// Null is rejected before the type check. Value types other than char, which marshalling
+        /// would write as one ANSI byte, are written whole with StructureToPtr, passing false so no
+        /// existing contents at the address are freed first.
         /// </summary>
         public override void SetValue(object value)
         {
@@ -183,7 +184,7 @@ public partial class DynamicInvoker
             if (r0 == null)
                 throw new ArgumentException();
 
-            if (valueType.IsValueType)
+            if (valueType.IsValueType && valueType != typeof(char))
             {
                 var stru = value;
                 var intPtr = this.memoryAddress;

@@ -89,6 +89,12 @@ public class InformationGUI : Form
             string tmpfile = download_dir + @"\Update.zip";
             client.DownloadFileCompleted += (o, cm) =>
             {
+                if (cm.Error != null)
+                {
+                    Console.WriteLine(cm.Error.Message);
+                    this.Close();
+                    return;
+                }
                 try
                 {
                     if (local_update == null || File.Exists(Directory.GetCurrentDirectory() + @"\" + local_update.executable))

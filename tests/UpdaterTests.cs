@@ -91,15 +91,19 @@ public class UpdaterTests : IDisposable
             ", \"Description\": \"test\", \"executable\": \"" + executable + "\"}";
     }
 
-    private static byte[] Zip(params string[] namesAndContents)
+    /// <summary>
+    /// Entry names, each followed by its content as text or bytes.
+    /// </summary>
+    private static byte[] Zip(params object[] namesAndContents)
     {
         var memory = new MemoryStream();
         using (var archive = new ZipArchive(memory, ZipArchiveMode.Create))
         {
             for (int i = 0; i < namesAndContents.Length; i += 2)
             {
-                using (var writer = new StreamWriter(archive.CreateEntry(namesAndContents[i]).Open()))
-                    writer.Write(namesAndContents[i + 1]);
+                byte[] content = namesAndContents[i + 1] as byte[] ?? Encoding.UTF8.GetBytes((string)namesAndContents[i + 1]);
+                using (Stream entry = archive.CreateEntry((string)namesAndContents[i]).Open())
+                    entry.Write(content, 0, content.Length);
             }
         }
         return memory.ToArray();
@@ -154,6 +158,16 @@ public class UpdaterTests : IDisposable
         OnUiThread(() => Updater.Main(new string[0]));
     }
 
+    private static string RunMainReadingConsole()
+    {
+        var console = new StringWriter();
+        TextWriter previousOut = Console.Out;
+        Console.SetOut(console);
+        try { RunMain(); }
+        finally { Console.SetOut(previousOut); }
+        return console.ToString();
+    }
+
     /// <summary>
     /// Holds the downloads back until the window is open, and reads its version labels then.
     /// </summary>
@@ -192,18 +206,26 @@ public class UpdaterTests : IDisposable
     public void NewInstallationUnpacksLauncherZipIntoTheFolder()
     {
         Publish(2, "Game.exe");
-        files["/updater/data/Launcher.zip"] = Zip("update.json", UpdateJson(2, "Game.exe"), "data/", "",
-            "data/readme.txt", "inside", "../outside.txt", "escaped");
+
+        // A download that fails prints its error and closes the window; nothing is installed.
+        Assert.Contains("(404)", RunMainReadingConsole());
+        Assert.False(File.Exists("update.json"));
+
+        files["/updater/data/Launcher.zip"] = Zip("update.json", UpdateJson(2, "Game.exe"), "launcher.exe",
+            File.ReadAllBytes(launcherExe), "data/", "", "data/readme.txt", "inside", "../outside.txt", "escaped");
 
         InformationGUI window;
         string[] labels = RunMainReadingWindow(out window);
 
         Assert.Equal("Latest version: 2", labels[1]);
-        Assert.Equal(new[] { "/updater/update.json", "/updater/data/Launcher.zip" }, Requests());
+        Assert.Equal(new[] { "/updater/update.json", "/updater/data/Launcher.zip", "/updater/update.json",
+            "/updater/data/Launcher.zip" }, Requests());
         Assert.Equal(UpdateJson(2, "Game.exe"), File.ReadAllText("update.json"));
         Assert.Equal("inside", File.ReadAllText(Path.Combine("data", "readme.txt")));
         Assert.False(File.Exists(Path.Combine(folder, "outside.txt")));
         Assert.False(Directory.Exists("tmp"));
+        // The installed launcher is started once the window has closed.
+        Assert.True(LauncherStarted());
     }
 
     [Fact]
@@ -213,6 +235,7 @@ public class UpdaterTests : IDisposable
         files["/updater/data/Launcher.zip"] = Zip("update.json", UpdateJson(2.5, "Game.exe"));
         InstallLocally(1.5, "Game.exe");
         File.WriteAllText("Game.exe", "installed");
+        File.Copy(launcherExe, "launcher.exe");
 
         InformationGUI window;
         string[] labels = RunMainReadingWindow(out window);
@@ -221,6 +244,7 @@ public class UpdaterTests : IDisposable
         Assert.Equal("Current version: 2.5", window.Current_version_label.Text);
         Assert.Equal(new[] { "/updater/update.json", "/updater/data/Launcher.zip" }, Requests());
         Assert.Equal(UpdateJson(2.5, "Game.exe"), File.ReadAllText("update.json"));
+        Assert.True(LauncherStarted());
     }
 
     [Fact]
@@ -229,11 +253,13 @@ public class UpdaterTests : IDisposable
         Publish(1, "Game.exe");
         files["/updater/data/updated_applications/Game.exe.zip"] = Zip("Game.exe", "application");
         InstallLocally(1, "Old.exe");
+        File.Copy(launcherExe, "launcher.exe");
 
         RunMain();
 
         Assert.Equal(new[] { "/updater/update.json", "/updater/data/updated_applications/Game.exe.zip" }, Requests());
         Assert.Equal("application", File.ReadAllText("Game.exe"));
+        Assert.True(LauncherStarted());
     }
 
     [Fact]
@@ -261,12 +287,7 @@ public class UpdaterTests : IDisposable
         // JSON that doesn't parse: the message is printed, and nothing is started or downloaded.
         File.Copy(launcherExe, "launcher.exe");
         files["/updater/update.json"] = Encoding.UTF8.GetBytes("not json {");
-        var console = new StringWriter();
-        TextWriter previousOut = Console.Out;
-        Console.SetOut(console);
-        try { RunMain(); }
-        finally { Console.SetOut(previousOut); }
-        Assert.Contains("Unexpected character", console.ToString());
+        Assert.Contains("Unexpected character", RunMainReadingConsole());
         Assert.Equal(new[] { "/updater/update.json" }, Requests());
         Thread.Sleep(1000);
         Assert.False(File.Exists("launcher.log"));

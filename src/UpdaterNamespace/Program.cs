@@ -73,7 +73,10 @@ namespace UpdaterNamespace
                     }
                     _IG.downloadUpdate(url);
                     Application.Run(_IG);
-                    return;
+                    if (_IG.updating)
+                    {
+                        return;
+                    }
                 
                 }
 
@@ -86,7 +89,10 @@ namespace UpdaterNamespace
                     string url = server + "data/Launcher.zip";
                     _IG.downloadUpdate(url);
                     Application.Run(_IG);
-                    return;
+                    if (_IG.updating)
+                    {
+                        return;
+                    }
                 }
 
             //launches the launcher if everything is okay
