@@ -33,7 +33,7 @@ public struct BitTreeDecoder
     /// <summary>
     /// Reads the number lowest bit first, as the align bits of a distance are stored.
     /// </summary>
-    public uint Decode(RangeDecoder rangeDecoder)
+    public uint ReverseDecode(RangeDecoder rangeDecoder)
     {
         return ReverseDecode(models, 0, rangeDecoder, numBitLevels);
     }

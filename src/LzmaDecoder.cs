@@ -160,7 +160,7 @@ public class LzmaDecoder
                 }
                 // Decoded lengths are offset by 2, giving 2 to 273.
                 len = repLenDecoder.Decode(rangeDecoder, posState) + 2;
-                state.AfterMatch();
+                state.AfterRep();
             }
             else
             {
@@ -169,8 +169,8 @@ public class LzmaDecoder
                 rep2 = rep1;
                 rep1 = rep0;
                 len = 2 + lenDecoder.Decode(rangeDecoder, posState);
-                state.AfterRep();
-                uint posSlot = posSlotDecoders[LzmaState.NextLiteralState(len)].DecodeTree(rangeDecoder);
+                state.AfterMatch();
+                uint posSlot = posSlotDecoders[LzmaState.GetLenToPosState(len)].DecodeTree(rangeDecoder);
                 if (posSlot >= 4)
                 {
                     // Slots 0-3 are the distance itself. Higher slots give a base of 2 or 3
@@ -188,8 +188,8 @@ public class LzmaDecoder
                     {
                         // From slot 14 on, the upper extra bits are shifted past the 4 low bits
                         // that posAlignDecoder supplies.
-                        rep0 += rangeDecoder.cg(numDirectBits - 4) << 4;
-                        rep0 += posAlignDecoder.Decode(rangeDecoder);
+                        rep0 += rangeDecoder.DecodeDirectBits(numDirectBits - 4) << 4;
+                        rep0 += posAlignDecoder.ReverseDecode(rangeDecoder);
                     }
                 }
                 else
@@ -214,7 +214,7 @@ public class LzmaDecoder
 
         outWindow.FlushWindow();
         outWindow.ReleaseStream();
-        rangeDecoder.C591D500();
+        rangeDecoder.ReleaseStream();
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ public class LzmaDecoder
     /// </summary>
     private void Init(Stream inStream, Stream outStream)
     {
-        rangeDecoder.ch(inStream);
+        rangeDecoder.Init(inStream);
         outWindow.SetStream(outStream, false);
         uint i = 0;
         for (; i < 12; i++)

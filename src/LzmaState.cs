@@ -7,7 +7,7 @@ public static class LzmaState
     /// There is one distance-slot decoder for each match length 2, 3 and 4, and one for longer
     /// ones.
     /// </summary>
-    public static uint NextLiteralState(uint len)
+    public static uint GetLenToPosState(uint len)
     {
         len -= 2;
         return len < 4 ? len : 3;
@@ -35,7 +35,7 @@ public static class LzmaState
         /// <summary>
         /// The step after a match at one of the four repeated distances.
         /// </summary>
-        public void AfterMatch()
+        public void AfterRep()
         {
             Value = Value < 7 ? 8u : 11u;
         }
@@ -43,7 +43,7 @@ public static class LzmaState
         /// <summary>
         /// The step after a match at a new distance.
         /// </summary>
-        public void AfterRep()
+        public void AfterMatch()
         {
             Value = Value < 7 ? 7u : 10u;
         }

@@ -19,7 +19,7 @@ public class RangeDecoder
     /// Starts decoding from the stream: the first five bytes fill the code, and the first of them
     /// is shifted out.
     /// </summary>
-    public void ch(Stream inStream)
+    public void Init(Stream inStream)
     {
         stream = inStream;
         Code = 0;
@@ -31,7 +31,7 @@ public class RangeDecoder
     /// <summary>
     /// Lets go of the stream.
     /// </summary>
-    public void C591D500()
+    public void ReleaseStream()
     {
         stream = null;
     }
@@ -48,7 +48,7 @@ public class RangeDecoder
     /// <summary>
     /// Reads count bits of equal probability, highest bit first.
     /// </summary>
-    public uint cg(int count)
+    public uint DecodeDirectBits(int count)
     {
         uint result = 0;
         for (; count > 0; count--)
