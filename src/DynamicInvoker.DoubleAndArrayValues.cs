@@ -13,12 +13,12 @@ public partial class DynamicInvoker
 
         public override ushort ToUInt16()
         {
-            return (ushort)vr;
+            return (ushort)rawDouble;
         }
 
         public override short ToInt16()
         {
-            return (short)vr;
+            return (short)rawDouble;
         }
 
         public static StackValue Add(StackValue left, StackValue right)
@@ -58,7 +58,7 @@ public partial class DynamicInvoker
         public override void SetRaw(object value)
         {
             // Unboxing needs a boxed double; any other boxed type throws InvalidCastException.
-            vr = (double)value;
+            rawDouble = (double)value;
         }
 
         public override UIntPtr ToUIntPtr()
@@ -66,8 +66,8 @@ public partial class DynamicInvoker
             // A 32-bit process takes the uint constructor, since the ulong one throws when the
             // value exceeds the pointer size.
             if (IntPtr.Size == 4)
-                return new UIntPtr((uint)vr);
-            return new UIntPtr((ulong)vr);
+                return new UIntPtr((uint)rawDouble);
+            return new UIntPtr((ulong)rawDouble);
         }
     }
 

@@ -116,11 +116,11 @@ public partial class DynamicInvoker
 
     private sealed partial class BinaryOps
     {
-        private double vr;
+        private double rawDouble;
 
         public BinaryOps(double value)
         {
-            vr = value;
+            rawDouble = value;
         }
     }
 
