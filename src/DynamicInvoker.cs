@@ -33,15 +33,11 @@ public partial class DynamicInvoker
 
             if (IntPtr.Size != 4)
             {
-                var intPtr = this.memoryAddress;
-
-                num = Marshal.ReadInt64(intPtr);
+                num = Marshal.ReadInt64(this.memoryAddress);
             }
             else
             {
-                var intPtr = this.memoryAddress;
-
-                num = Marshal.ReadInt32(intPtr);
+                num = Marshal.ReadInt32(this.memoryAddress);
             }
 
             return new IntPtr(num);
@@ -49,16 +45,12 @@ public partial class DynamicInvoker
 
         public override short AsInt16()
         {
-            var intPtr = this.memoryAddress;
-
-            return Marshal.ReadInt16(intPtr);
+            return Marshal.ReadInt16(this.memoryAddress);
         }
 
         public override ushort AsUInt16()
         {
-            var num = Marshal.ReadInt16(this.memoryAddress);
-
-            return (ushort) num;
+            return (ushort) Marshal.ReadInt16(this.memoryAddress);
         }
 
         public override UIntPtr ToUIntPtr()
@@ -67,17 +59,13 @@ public partial class DynamicInvoker
 
             if (IntPtr.Size != 4)
             {
-                var intPtr = this.memoryAddress;
-
-                num = Marshal.ReadInt64(intPtr);
+                num = Marshal.ReadInt64(this.memoryAddress);
             }
             else
             {
-                var intPtr = this.memoryAddress;
-
                 // The cast to uint zero-extends, so a stored 0xFFFFFFFF becomes 4294967295 rather
                 // than a sign-extended negative number that UIntPtr would reject.
-                num = (uint) Marshal.ReadInt32(intPtr);
+                num = (uint) Marshal.ReadInt32(this.memoryAddress);
             }
 
             return new UIntPtr((ulong) num);
@@ -85,8 +73,7 @@ public partial class DynamicInvoker
 
         public override float AsSingle()
         {
-            var intPtr = this.memoryAddress;
-            var num = Marshal.ReadInt32(intPtr);
+            var num = Marshal.ReadInt32(this.memoryAddress);
 
             // Reinterprets the 32 raw bits as a float instead of converting numerically; the bits
             // of 1.0f read back as 1.0, not as 1065353216.
@@ -95,24 +82,19 @@ public partial class DynamicInvoker
 
         public override double AsDouble()
         {
-            var intPtr = this.memoryAddress;
-            var bytes = BitConverter.GetBytes(Marshal.ReadInt64(intPtr));
+            var bytes = BitConverter.GetBytes(Marshal.ReadInt64(this.memoryAddress));
 
             return BitConverter.ToDouble(bytes, 0);
         }
 
         public override uint AsUInt32()
         {
-            var num = Marshal.ReadInt32(this.memoryAddress);
-
-            return (uint) num;
+            return (uint) Marshal.ReadInt32(this.memoryAddress);
         }
 
         public override int AsInt32()
         {
-            var ptr = this.memoryAddress;
-
-            return Marshal.ReadInt32(ptr);
+            return Marshal.ReadInt32(this.memoryAddress);
         }
 
         public override ulong AsUInt64() => (ulong) Marshal.ReadInt64(this.memoryAddress);
@@ -125,10 +107,7 @@ public partial class DynamicInvoker
 
         public override char AsChar()
         {
-            var ptr = this.memoryAddress;
-            var num = Marshal.ReadInt16(ptr);
-
-            return (char) num;
+            return (char) Marshal.ReadInt16(this.memoryAddress);
         }
 
         /// <summary>
@@ -179,37 +158,23 @@ public partial class DynamicInvoker
         /// </summary>
         public override void SetValue(object value)
         {
-            var r0 = value;
-
-            if (r0 == null)
+            if (value == null)
                 throw new ArgumentException();
 
             if (valueType.IsValueType && valueType != typeof(char))
             {
-                var stru = value;
-                var intPtr = this.memoryAddress;
-
-                Marshal.StructureToPtr(stru, intPtr, false);
+                Marshal.StructureToPtr(value, this.memoryAddress, false);
                 return;
             }
 
-            Type type;
-
-            var obj = value;
-
-            type = obj.GetType();
-
-            var tc = Type.GetTypeCode(type);
+            var tc = Type.GetTypeCode(value.GetType());
 
             // The width written follows the runtime type of the incoming object, not valueType, so
             // storing a long into a slot declared as int writes eight bytes.
             switch (tc)
             {
                 case TypeCode.SByte:
-                    var ptr = this.memoryAddress;
-                    var no = Convert.ToSByte(value);
-
-                    Marshal.WriteByte(ptr, (byte) no);
+                    Marshal.WriteByte(this.memoryAddress, (byte) Convert.ToSByte(value));
                     return;
                 case TypeCode.Byte:
                     Marshal.WriteByte(this.memoryAddress, Convert.ToByte(value));
@@ -218,18 +183,12 @@ public partial class DynamicInvoker
                     Marshal.WriteInt16(this.memoryAddress, Convert.ToChar(value));
                     return;
                 case TypeCode.Int16:
-                    var ptr2 = this.memoryAddress;
-                    var dq = Convert.ToInt16(value);
-
-                    Marshal.WriteInt16(ptr2, dq);
+                    Marshal.WriteInt16(this.memoryAddress, Convert.ToInt16(value));
                     return;
                 case TypeCode.UInt16:
-                    var ptr3 = this.memoryAddress;
                     // UInt16 is cast to short only to fit WriteInt16; the bit pattern is
                     // unchanged, so 65535 is stored as -1 and read back as 65535.
-                    var short0 = (short) Convert.ToUInt16(value);
-
-                    Marshal.WriteInt16(ptr3, short0);
+                    Marshal.WriteInt16(this.memoryAddress, (short) Convert.ToUInt16(value));
                     return;
                 case TypeCode.Int32:
                     Marshal.WriteInt32(this.memoryAddress, Convert.ToInt32(value));
@@ -238,37 +197,18 @@ public partial class DynamicInvoker
                     Marshal.WriteInt32(this.memoryAddress, (int) Convert.ToUInt32(value));
                     return;
                 case TypeCode.Int64:
-                    var ptr4 = this.memoryAddress;
-                    var eg = value;
-                    var int64 = Convert.ToInt64(eg);
-
-                    Marshal.WriteInt64(ptr4, int64);
+                    Marshal.WriteInt64(this.memoryAddress, Convert.ToInt64(value));
                     return;
                 case TypeCode.UInt64:
-                    var ptr5 = this.memoryAddress;
-                    var eq = value;
-                    var uint64 = Convert.ToUInt64(eq);
-
-                    Marshal.WriteInt64(ptr5, (long) uint64);
+                    Marshal.WriteInt64(this.memoryAddress, (long) Convert.ToUInt64(value));
                     return;
                 // Stores the IEEE bit pattern of the float through an int write, so GetRaw and
                 // AsSingle can reinterpret it back without loss.
                 case TypeCode.Single:
-                    var ptr6 = this.memoryAddress;
-                    var f = Convert.ToSingle(value);
-                    var singleByte = BitConverter.GetBytes(f);
-                    var singleInt32 = BitConverter.ToInt32(singleByte, 0);
-
-                    Marshal.WriteInt32(ptr6, singleInt32);
+                    Marshal.WriteInt32(this.memoryAddress, BitConverter.ToInt32(BitConverter.GetBytes(Convert.ToSingle(value)), 0));
                     return;
                 case TypeCode.Double:
-                    var dblPtr = this.memoryAddress;
-                    var eh = value;
-                    var dbl = Convert.ToDouble(eh);
-                    var dblByte = BitConverter.GetBytes(dbl);
-                    var dblInt64 = BitConverter.ToInt64(dblByte, 0);
-
-                    Marshal.WriteInt64(dblPtr, dblInt64);
+                    Marshal.WriteInt64(this.memoryAddress, BitConverter.ToInt64(BitConverter.GetBytes(Convert.ToDouble(value)), 0));
                     return;
             }
 
@@ -295,25 +235,19 @@ public partial class DynamicInvoker
         /// </summary>
         public override ConvertibleValue ToNumericValue()
         {
-            var int32 = this.AsInt32();
-
-            return new IntValue(int32);
+            return new IntValue(this.AsInt32());
         }
 
         public override StackValue Copy()
         {
-            var num = rawByte;
-
-            return new ByteValue(num);
+            return new ByteValue(rawByte);
         }
 
-        public override void SetValue(object e)
+        public override void SetValue(object value)
         {
             // Convert.ToByte throws OverflowException for values outside 0..255 rather than
             // truncating.
-            var eight = Convert.ToByte(e);
-
-            this.rawByte = eight;
+            this.rawByte = Convert.ToByte(value);
         }
 
         public override Type GetValueType()
@@ -323,9 +257,7 @@ public partial class DynamicInvoker
 
         public override int AsInt32()
         {
-            var int32Byte = this.rawByte;
-
-            return int32Byte;
+            return this.rawByte;
         }
 
         public override short AsInt16()
@@ -340,9 +272,7 @@ public partial class DynamicInvoker
 
         public override sbyte AsSByte()
         {
-            var sbyteByte = this.rawByte;
-
-            return (sbyte) sbyteByte;
+            return (sbyte) this.rawByte;
         }
 
         public override ushort AsUInt16()
@@ -357,14 +287,12 @@ public partial class DynamicInvoker
 
         public override object GetRaw()
         {
-            var result = this.rawByte;
-
-            return result;
+            return this.rawByte;
         }
 
-        public ByteValue(byte int32Byte2)
+        public ByteValue(byte value)
         {
-            this.rawByte = int32Byte2;
+            this.rawByte = value;
         }
     }
 
@@ -410,9 +338,7 @@ public partial class DynamicInvoker
 
         public override short AsInt16()
         {
-            var ss = this.baseValue;
-
-            return ss.AsInt16();
+            return this.baseValue.AsInt16();
         }
 
         public override ulong AsUInt64()
@@ -422,9 +348,7 @@ public partial class DynamicInvoker
 
         public override sbyte AsSByte()
         {
-            var dd = this.baseValue;
-
-            return dd.AsSByte();
+            return this.baseValue.AsSByte();
         }
 
         public override ushort AsUInt16()
@@ -434,9 +358,7 @@ public partial class DynamicInvoker
 
         public override byte AsByte()
         {
-            var xx = this.baseValue;
-
-            return xx.AsByte();
+            return this.baseValue.AsByte();
         }
 
         /// <summary>
@@ -450,46 +372,36 @@ public partial class DynamicInvoker
 
         public override UIntPtr ToUIntPtr()
         {
-            ulong xx;
+            ulong num;
             if (IntPtr.Size != 4)
-                xx = this.AsUInt64();
+                num = this.AsUInt64();
             else
-                xx = this.AsUInt32();
+                num = this.AsUInt32();
 
-            return new UIntPtr(xx);
+            return new UIntPtr(num);
         }
 
         /// <summary>
         /// Both fields are replaced together so the cached underlying value always matches
         /// enumObject; a non-enum argument fails the cast.
         /// </summary>
-        public override void SetValue(object e)
+        public override void SetValue(object value)
         {
-            var wx = e;
-
-            if (wx == null)
+            if (value == null)
                 throw new ArgumentException();
 
-            this.enumObject = (Enum) e;
-
-            var bb = this.enumObject;
-            var dz = CreateUnderlyingValue(bb);
-
-            this.baseValue = dz;
+            this.enumObject = (Enum) value;
+            this.baseValue = CreateUnderlyingValue(this.enumObject);
         }
 
         public override uint AsUInt32()
         {
-            var pub = this.baseValue;
-
-            return pub.AsUInt32();
+            return this.baseValue.AsUInt32();
         }
 
         public override int AsInt32()
         {
-            var pub = this.baseValue;
-
-            return pub.AsInt32();
+            return this.baseValue.AsInt32();
         }
 
         public override object GetRaw()
@@ -514,8 +426,7 @@ public partial class DynamicInvoker
                 case TypeCode.Byte:
                 case TypeCode.UInt16:
                 case TypeCode.UInt32:
-                    var num = Convert.ToUInt32(value);
-                    return new IntValue((int) num);
+                    return new IntValue((int) Convert.ToUInt32(value));
                 case TypeCode.Int64:
                     return new LongValue(Convert.ToInt64(value));
                 case TypeCode.UInt64:
@@ -531,9 +442,7 @@ public partial class DynamicInvoker
     {
         public override ConvertibleValue ToNumericValue()
         {
-            var int32 = this.AsInt32();
-
-            return new IntValue(int32);
+            return new IntValue(this.AsInt32());
         }
 
         public override uint AsUInt32() => (uint) this.rawShort;
@@ -550,27 +459,23 @@ public partial class DynamicInvoker
         /// </summary>
         public override unsafe ConvertibleValue ToNumericValue()
         {
-            var iPtr = this.rawPointer;
-            IntPtr cb;
+            IntPtr address;
 
-            if (iPtr != null)
+            if (this.rawPointer != null)
             {
-                var intPtr = this.rawPointer;
-                var pointer = Pointer.Unbox(intPtr);
-
-                cb = new IntPtr(pointer);
+                address = new IntPtr(Pointer.Unbox(this.rawPointer));
             }
             else
             {
-                cb = IntPtr.Zero;
+                address = IntPtr.Zero;
             }
 
-            return new ArithmeticOps(cb);
+            return new ArithmeticOps(address);
         }
 
-        public override void SetValue(object e)
+        public override void SetValue(object value)
         {
-            this.rawPointer = e;
+            this.rawPointer = value;
         }
 
         public override object GetRaw()
@@ -580,9 +485,7 @@ public partial class DynamicInvoker
 
         public override StackValue Copy()
         {
-            var apple = this.rawPointer;
-
-            return new PointerValue(apple, this.pointerType);
+            return new PointerValue(this.rawPointer, this.pointerType);
         }
 
         public override Type GetValueType()
@@ -615,16 +518,12 @@ public partial class DynamicInvoker
 
         public override sbyte AsSByte()
         {
-            var sbyteChar = this.rawChar;
-
-            return (sbyte) sbyteChar;
+            return (sbyte) this.rawChar;
         }
 
         public override void SetValue(object value)
         {
-            var xf = Convert.ToChar(value);
-
-            this.rawChar = xf;
+            this.rawChar = Convert.ToChar(value);
         }
 
         public override short AsInt16()
@@ -634,9 +533,7 @@ public partial class DynamicInvoker
 
         public override ConvertibleValue ToNumericValue()
         {
-            var int32Char = this.AsInt32();
-
-            return new IntValue(int32Char);
+            return new IntValue(this.AsInt32());
         }
 
         public override byte AsByte()
@@ -646,9 +543,7 @@ public partial class DynamicInvoker
 
         public override StackValue Copy()
         {
-            var jkl = this.rawChar;
-
-            return new CharValue(jkl);
+            return new CharValue(this.rawChar);
         }
 
         public override uint AsUInt32()
@@ -675,32 +570,24 @@ public partial class DynamicInvoker
             return this.rawUInt64;
         }
 
-        public override void SetValue(object e)
+        public override void SetValue(object value)
         {
-            var eul = Convert.ToUInt64(e);
-
-            this.rawUInt64 = eul;
+            this.rawUInt64 = Convert.ToUInt64(value);
         }
 
         public override byte AsByte()
         {
-            var asd = rawUInt64;
-
-            return (byte) asd;
+            return (byte) this.rawUInt64;
         }
 
         public override uint AsUInt32()
         {
-            var cc = this.rawUInt64;
-
-            return (uint) cc;
+            return (uint) this.rawUInt64;
         }
 
         public override long AsInt64()
         {
-            var owlsf = this.rawUInt64;
-
-            return (long) owlsf;
+            return (long) this.rawUInt64;
         }
 
         public override sbyte AsSByte()
@@ -712,9 +599,9 @@ public partial class DynamicInvoker
         /// Reinterprets the unsigned value as a long with no range check, so values above
         /// long.MaxValue become negative.
         /// </summary>
-        public static StackValue WidenToInt64(StackValue e)
+        public static StackValue WidenToInt64(StackValue value)
         {
-            return new LongValue((long) e.AsUInt64());
+            return new LongValue((long) value.AsUInt64());
         }
 
         public override short AsInt16()
@@ -733,23 +620,17 @@ public partial class DynamicInvoker
         /// </summary>
         public override ConvertibleValue ToNumericValue()
         {
-            var long0 = this.AsInt64();
-
-            return new LongValue(long0);
+            return new LongValue(this.AsInt64());
         }
 
         public override ushort AsUInt16()
         {
-            var clw = this.rawUInt64;
-
-            return (ushort) clw;
+            return (ushort) this.rawUInt64;
         }
 
         public override StackValue Copy()
         {
-            var ulongValue = this.rawUInt64;
-
-            return new BoxingHelper(ulongValue);
+            return new BoxingHelper(this.rawUInt64);
         }
 
         public override Type GetValueType()
@@ -759,9 +640,7 @@ public partial class DynamicInvoker
 
         public override object GetRaw()
         {
-            var result = this.rawUInt64;
-
-            return result;
+            return this.rawUInt64;
         }
 
         public BoxingHelper(ulong value)
@@ -779,9 +658,9 @@ public partial class DynamicInvoker
         /// <summary>
         /// Entries are appended in call order; nothing here sorts them or checks for duplicates.
         /// </summary>
-        public void Add(byte kind, int e, int end)
+        public void Add(byte kind, int start, int end)
         {
-            this.entries.Add(new ExceptionFrame(kind, e, end));
+            this.entries.Add(new ExceptionFrame(kind, start, end));
         }
     }
 }
