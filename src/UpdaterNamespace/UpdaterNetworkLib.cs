@@ -20,9 +20,9 @@ namespace UpdaterNamespace
         /// <summary>
         /// Ddownholds files via HTTP
         /// </summary>
-        /// <param name="v">String url for file download</param>
+        /// <param name="url">String url for file download</param>
         /// <returns>firmware update object</returns>
-        public static networkUpdater downloadHTTP(string v)
+        public static networkUpdater downloadHTTP(string url)
         {
             networkUpdater netPacket = new networkUpdater();
             try
@@ -31,7 +31,7 @@ namespace UpdaterNamespace
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
 
-                var httpRequest = (HttpWebRequest)WebRequest.Create(v);
+                var httpRequest = (HttpWebRequest)WebRequest.Create(url);
                 
 
                 httpRequest.Timeout = 600000; //10 minutes to download any update. If it takes longer than that, then the server is probably down,or the file is too big -> better to abort and not freeze
